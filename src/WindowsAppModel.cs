@@ -134,7 +134,7 @@ internal sealed partial class WindowsAppModel
         Gate.Suspend(reason, Settings.auto_connect && !Settings.paused);
         Post(() => { _ = PauseAsync(false); CancelPair(); });
     }
-    public void PlatformResume(byte reason)
+    public void PlatformResume(byte reason = 4)
     {
         if (closing) return;
         Gate.Restore(reason); Post(() => { _ = RefreshAsync(); ResumeWorkspaceIfReady(); });

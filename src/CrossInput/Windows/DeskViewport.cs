@@ -21,8 +21,8 @@ internal readonly record struct DeskViewport(double X, double Y, double Scale) {
   public static int Coordinate(double value) => checked((int)System.Math.Clamp(System.Math.Round(value), int.MinValue, int.MaxValue));
   public static DeskPlacement Snap(DeskPlacement moving, System.Collections.Generic.IEnumerable<DeskPlacement> others, System.Func<DeskPlacement, DeskSize> size, double threshold) {
     var movingSize = size(moving);
-    var x = moving.x;
-    var y = moving.y;
+    double x = moving.x;
+    double y = moving.y;
     var xDelta = threshold + 1;
     var yDelta = threshold + 1;
     // Entries sharing the moving display are skipped so a screen never snaps to itself.

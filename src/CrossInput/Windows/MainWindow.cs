@@ -66,7 +66,7 @@ public sealed partial class MainWindow : Window
         // Both branches cancel the close, so the system close button never destroys this window.
         // While the owner allows hiding, closing only hides it to the tray. Otherwise the whole
         // app quits asynchronously, and the owner decides when the window actually goes away.
-        appWindow.Closing += (_, e) =>
+        appWindow.Closing += (sender, e) =>
         {
             if (owner.CanHide)
             {
@@ -234,6 +234,8 @@ public sealed partial class MainWindow : Window
             case "account": AccountPanel(); LicensePanel(); break;
             case "security": Security(); break;
         }
+        // Every page carries the file card; UpdateFileCard shows it where it belongs.
+        PageContent.Children.Add(BuildFileCard());
     }
     Border BuildFileCard()
     {
@@ -499,6 +501,7 @@ public sealed partial class MainWindow : Window
         PageContent.Children.Add(WorkspaceVisuals.Card(L10n.T("Licencja tego komputera"), stack));
 
         var account = WorkspaceVisuals.Column(12);
+        account.Children.Add(Value("subscriptionStatus", 12));
         account.Children.Add(Action(L10n.T("Otwórz panel konta"), () => { Process.Start(new ProcessStartInfo("https://vendor.example/mesh/account/") { UseShellExecute = true }); return Task.CompletedTask; }));
         account.Children.Add(LicenseAction("Zarządzaj subskrypcją", () => license.OpenAsync("billing/portal")));
         PageContent.Children.Add(WorkspaceVisuals.Card(L10n.T("Subskrypcja i płatności"),
@@ -509,9 +512,9 @@ public sealed partial class MainWindow : Window
         devices.Children.Add(WorkspaceVisuals.Text($"{L10n.T("Zarejestrowane urządzenia")} ({license.Devices.Count(d => d.status != "expired")}/{license.Limit})", 14, false, true));
         if (license.Devices.Length == 0) devices.Children.Add(WorkspaceVisuals.Text(L10n.T("Brak pobranej listy aktywacji."), secondary: true));
         // The earliest reservation end among retiring slots is in Unix seconds.
-        // `DefaultIfEmpty(0)` keeps `Min` from throwing when none are retiring, and 0 then means
+        // `DefaultIfEmpty(0UL)` keeps `Min` from throwing when none are retiring, and 0 then means
         // nothing is shown.
-        var earliest = license.Devices.Where(d => d.status == "retiring").Select(d => d.reserved_until).DefaultIfEmpty(0).Min();
+        var earliest = license.Devices.Where(d => d.status == "retiring").Select(d => d.reserved_until).DefaultIfEmpty(0UL).Min();
         if (earliest > 0) devices.Children.Add(WorkspaceVisuals.Text(L10n.T("Najbliższe zwolnienie miejsca: ") + DateTimeOffset.FromUnixTimeSeconds((long)earliest).ToLocalTime().ToString("g")));
         foreach (var device in license.Devices)
             devices.Children.Add(WorkspaceVisuals.Detail(device.device_key == license.State.DeviceKey ? L10n.T("Ten komputer") : Short(device.device_key), "",
@@ -772,7 +775,7 @@ public sealed partial class MainWindow : Window
         PageContent.Children.Add(WorkspaceVisuals.Card(L10n.T("Parowanie komputerów"),
             WorkspaceVisuals.Text(L10n.T("Na pierwszym komputerze kliknij Zezwól na parowanie. Na drugim wybierz go z listy W pobliżu i kliknij Sparuj. Porównaj kod i zatwierdź na obu komputerach."), secondary: true),
             WorkspaceVisuals.Row(Action(L10n.T("Zezwól na parowanie"), () => { model.BeginPair(); return Task.CompletedTask; }, model.Ready && !model.PairingBusy && !model.Preview, true),
-                Action(L10n.T("Zezwól na Windows–Windows"), () => { model.BeginPair(allowWindows: true); return Task.CompletedTask; }, model.Ready && !model.PairingBusy && !model.Preview))));
+                Action(L10n.T("Zezwól na Windows–Windows"), () => { model.BeginPair(windowsPeer: true); return Task.CompletedTask; }, model.Ready && !model.PairingBusy && !model.Preview))));
         // The card stays while pairing runs or a code is waiting for comparison. Approval buttons
         // exist only in the comparison stage.
         if (model.PairingBusy || model.Pairing.Stage == "compare")
@@ -847,7 +850,7 @@ public sealed partial class MainWindow : Window
             Put("setupConnection", model.ConnectionPhase == "connected" && !model.Settings.paused ? L10n.T("Połączono z zaufanym urządzeniem") : model.Status);
             // Without a session, the clipboard line shows that there is no active connection
             // instead of an empty value.
-            Put("setupClipboard", L10n.T("Stan schowka: ") + (model.Session?.ClipboardStatus ?? L10n.T("Brak aktywnego połączenia")));
+            Put("setupClipboard", L10n.T("Stan schowka: ") + L10n.T(model.Session?.ClipboardStatus ?? "Brak aktywnego połączenia"));
         }
         bool connected = model.ConnectionPhase == "connected";
         SidebarPeer.Text = connected ? L10n.T("Połączony komputer") : L10n.T("Brak połączenia");
