@@ -22,35 +22,9 @@ internal sealed class WindowsAuthTokenStore : IAccountTokenStore
     }
 
     /// <summary>Returns the stored bytes, unprotected, or null when nothing is stored.</summary>
-    public byte[]? Load()
-    {
-        byte[] blob;
-        try { blob = File.ReadAllBytes(path); }
-        catch (FileNotFoundException) { return null; }
-        return ProtectedData.Unprotect(blob, entropy, DataProtectionScope.CurrentUser);
-    }
+    public byte[]? Load() => WindowsIdentityStore.Read(path, entropy);
 
-    public void Save(byte[] value)
-    {
-        var blob = ProtectedData.Protect(value, entropy, DataProtectionScope.CurrentUser);
-        // The new file is complete and flushed before it takes the old one's place, so a crash
-        // leaves either the old value or the new one.
-        var temporary = path + "." + Guid.NewGuid().ToString("N") + ".tmp";
-        try
-        {
-            using (var stream = new FileStream(temporary, FileMode.CreateNew, FileAccess.Write, FileShare.None))
-            {
-                stream.Write(blob);
-                stream.Flush(true);
-            }
-            File.Move(temporary, path, true);
-        }
-        catch
-        {
-            File.Delete(temporary);
-            throw;
-        }
-    }
+    public void Save(byte[] value) => WindowsIdentityStore.Write(path, entropy, value);
 
     /// <summary>Removes the stored value; a missing file is not an error.</summary>
     public void Clear() => File.Delete(path);

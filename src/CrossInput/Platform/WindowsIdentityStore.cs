@@ -29,7 +29,7 @@ internal sealed class WindowsIdentityStore : IDisposable
     public byte[]? Load()
     {
         Enter();
-        try { return Read(); }
+        try { return Read(path, entropy); }
         finally { mutex.ReleaseMutex(); }
     }
 
@@ -43,7 +43,7 @@ internal sealed class WindowsIdentityStore : IDisposable
         Enter();
         try
         {
-            var current = Read();
+            var current = Read(path, entropy);
             try
             {
                 if (expected is null)
@@ -59,7 +59,7 @@ internal sealed class WindowsIdentityStore : IDisposable
             {
                 if (current is not null) CryptographicOperations.ZeroMemory(current);
             }
-            Write(value);
+            Write(path, entropy, value);
         }
         finally { mutex.ReleaseMutex(); }
     }
@@ -72,7 +72,8 @@ internal sealed class WindowsIdentityStore : IDisposable
         catch (AbandonedMutexException) { }
     }
 
-    private byte[]? Read()
+    /// <summary>Reads a DPAPI-protected file back, or null when it doesn't exist.</summary>
+    internal static byte[]? Read(string path, byte[] entropy)
     {
         byte[] blob;
         try { blob = File.ReadAllBytes(path); }
@@ -80,7 +81,7 @@ internal sealed class WindowsIdentityStore : IDisposable
         return ProtectedData.Unprotect(blob, entropy, DataProtectionScope.CurrentUser);
     }
 
-    private void Write(byte[] value)
+    internal static void Write(string path, byte[] entropy, byte[] value)
     {
         var blob = ProtectedData.Protect(value, entropy, DataProtectionScope.CurrentUser);
         // The new file is complete and flushed before it takes the old one's place, so a crash
