@@ -24,7 +24,7 @@ internal sealed partial class WindowsAppModel
         }
         // If settings cannot be read, initialization stops here: no vault, discovery or account is
         // started, and Ready stays false.
-        // An unfinished wizard comes back at every launch, as its last page tells the user.
+        // An unfinished wizard comes back at every launch, as the wizard tells the user.
         try { (Settings, SetupVisible) = NativeSettings.LoadForLaunch(settingsPath); SetupVisible |= !Settings.setup_completed; }
         catch { Status = L10n.T("Ustawienia niedostępne"); Message = L10n.T("Oryginalne pliki zachowano. Sprawdź uprawnienia lub przywróć poprawny plik ustawień."); return; }
         L10n.Configure(Settings.language);
