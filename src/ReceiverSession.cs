@@ -37,7 +37,7 @@ internal static class ReceiverSession {
             if (dial && (client = DiscoveryNative.ci_stored_client_new(vault.Handle, peer)) == 0) return 3;
             string self;
             try { self = vault.DeviceId; discovery = new DiscoverySession(self, server, advertise: !dial); }
-            catch (Exception exception) when (exception is IOException or InvalidOperationException) { return 4; }
+            catch (Exception exception) when (exception is IOException or InvalidOperationException or Win32Exception) { return 4; }
             new Runner(dial, peer, self, server, client, discovery, token, gate, ticket, publish, clipboard, commands, sourceOptions, allowed).Loop();
             return 0;
         } finally {
@@ -71,7 +71,7 @@ internal static class ReceiverSession {
         readonly HashSet<(ushort Kind, int Code)> held = [];
         nint attempt, connection;
         ulong session, sequence;
-        DisplayInfo[] displays = DisplayTopology.Enumerate();
+        DisplayInfo[] displays = [];
         DuplexSession? duplex;
         ClipboardSession? clipboardSession;
         FileTransfer? files;
@@ -176,10 +176,12 @@ internal static class ReceiverSession {
                     // the injected pointer away.
                     if (pointer is { IsEntered: true } && !duplex.Receiving) pointer.Deactivate();
                     duplex.Pump();
+                    // A peer silent for 3000 ms is gone, as if the transport had closed it.
+                    if (Running() && !duplex.SessionAlive) throw new InvalidOperationException("Connection closed");
                     clipboardSession?.Pump(connection, session, ref sequence);
                     fileFailed |= files.Pump(connection, session, ref sequence);
-                    // DuplexSession drops a peer that was silent for 3000 ms, so a quiet link still
-                    // sends a frame every 500 ms.
+                    // The peer drops this side after 3000 ms of silence, as this side drops it above,
+                    // so a quiet link still sends a frame every 500 ms.
                     var now = Environment.TickCount64;
                     if (sequence != sent) { sent = sequence; sentAt = now; }
                     else if (now - sentAt >= 500) Send(output, Native.ci_heartbeat_encode(session, ++sequence, output, (nuint)output.Length));

@@ -758,7 +758,7 @@ public sealed partial class MainWindow : Window
                 // Trust is revoked only after confirmation.
                 if (await dialog.ShowAsync() == ContentDialogResult.Primary) await model.RevokeAsync(peer.device_id);
             }, !model.Preview);
-            paired.Children.Add(WorkspaceVisuals.Detail("Komputer · " + Short(peer.device_id), status, WorkspaceVisuals.Row(connect, forget)));
+            paired.Children.Add(WorkspaceVisuals.Detail(L10n.T("Komputer · ") + Short(peer.device_id), status, WorkspaceVisuals.Row(connect, forget)));
         }
         if (model.Peers.Length == 0) paired.Children.Add(WorkspaceVisuals.Text(L10n.T("Brak sparowanych komputerów. Otwórz QuameLia na obu komputerach w tej samej sieci."), secondary: true));
         paired.Children.Add(WorkspaceVisuals.Divider());
@@ -766,7 +766,7 @@ public sealed partial class MainWindow : Window
         // Revoked peers are listed here again as nearby devices, because only active trust hides a
         // device from this list.
         foreach (var nearby in model.Nearby.Where(d => !model.Peers.Any(p => p.device_id == d.device_id && p.IsActive)))
-            paired.Children.Add(WorkspaceVisuals.Detail("Komputer · " + Short(nearby.device_id), nearby.comparison_compatible ? L10n.T("Dostępny do parowania") : L10n.T("Zaktualizuj aplikację na drugim komputerze"), Action(L10n.T("Sparuj"), () => { model.BeginPair(nearby.device_id); return Task.CompletedTask; }, nearby.comparison_compatible && !model.PairingBusy && !model.Preview)));
+            paired.Children.Add(WorkspaceVisuals.Detail(L10n.T("Komputer · ") + Short(nearby.device_id), nearby.comparison_compatible ? L10n.T("Dostępny do parowania") : L10n.T("Zaktualizuj aplikację na drugim komputerze"), Action(L10n.T("Sparuj"), () => { model.BeginPair(nearby.device_id); return Task.CompletedTask; }, nearby.comparison_compatible && !model.PairingBusy && !model.Preview)));
         // This condition must match the filter above, so the empty hint shows exactly when that
         // list is empty.
         if (!model.Nearby.Any(d => !model.Peers.Any(p => p.device_id == d.device_id && p.IsActive)))
@@ -883,7 +883,7 @@ public sealed partial class MainWindow : Window
         // Only screens belonging to other devices count. The first of them stands for the peer.
         var extension = model.Session?.Screens?.Where(s => s.DeviceId != model.PublicID).ToArray();
         var peerScreen = extension?.FirstOrDefault();
-        Put("peerName", peerScreen?.Name ?? (model.Settings.selected_peer is { } p ? "Komputer · " + Short(p) : L10n.T("Drugi komputer")));
+        Put("peerName", peerScreen?.Name ?? (model.Settings.selected_peer is { } p ? L10n.T("Komputer · ") + Short(p) : L10n.T("Drugi komputer")));
         Put("peerDisplay", peerScreen is null ? L10n.T("Ekrany po połączeniu") : $"{peerScreen.Width} × {peerScreen.Height} · {peerScreen.ScaleMilli / 10d:0}%");
         Put("route", model.Session?.State == "sending" ? L10n.T("Sterujesz drugim komputerem z Windows") : model.Session?.State == "active" ? L10n.T("Sterujesz Windows z drugiego komputera") : L10n.T("Każdy komputer steruje lokalnie"));
         Put("health", model.Status);
