@@ -73,6 +73,25 @@ public class AppModelTests
     }
 
     [Fact]
+    public async Task PairedPeerIsRecordedAndStartsOnlyWhenNothingHoldsIt()
+    {
+        var accept = true;
+        var saved = new List<NativeSettings>();
+        var model = Preview.Model(saved, () => accept);
+        var peer = new string('C', 64);
+        Assert.True(model.AcceptPairedPeer(peer));
+        Assert.Equal((peer, false), (saved[^1].selected_peer, saved[^1].paused));
+        await model.OpenSetupAsync();
+        Assert.False(model.AcceptPairedPeer(peer));
+        Assert.True(saved[^1].paused);
+        Assert.Equal("Urządzenia sparowane. Połączenie wstrzymane.", model.Message);
+        await model.DeferSetupAsync();
+        accept = false;
+        Assert.False(model.AcceptPairedPeer(peer));
+        Assert.True(model.Settings.paused);
+    }
+
+    [Fact]
     public async Task PlatformPauseAndResumeFollowThePresentationSequence()
     {
         var model = Preview.Model([]);

@@ -95,6 +95,20 @@ public class LicenseTests
     }
 
     [Fact]
+    public void LicenceGateAllowsOnlyTheGrantedFeaturesUntilExpiry()
+    {
+        ulong now = 1_000_000;
+        var gate = new LicenseAccessGate(() => now, () => 0);
+        gate.Replace(new DesktopLicenseState("active", Expires: 2_000, Sharing: true));
+        Assert.Equal((true, false), (gate.Allows(1), gate.Allows(2)));
+        now = 2_000_000;
+        Assert.False(gate.Allows(1) || gate.Allows(2));
+        now = 1_000_000;
+        gate.Replace();
+        Assert.False(gate.Allows(1) || gate.Allows(2));
+    }
+
+    [Fact]
     public void LicenceConfigBesideTheAppIsOptionalButMustBeExact()
     {
         var path = Path.Combine(AppContext.BaseDirectory, "telrozo-license.json");

@@ -8,22 +8,18 @@
  * the plainest form the callers describe; the licence verifier always refuses.
  */
 #include <errno.h>
-#include <fcntl.h>
 #include <stdbool.h>
 #include <stdint.h>
 #include <stdio.h>
 #include <stdlib.h>
 #include <string.h>
 #include <sys/stat.h>
-#include <unistd.h>
 
 #include <cjson/cJSON.h>
 #include <sodium.h>
 
 #define CI_SETTINGS_VERSION 1
 #define REFRESH_MARGIN_SECONDS 300
-/* Larger whole numbers no longer print as plain integers, which the C# side reads as ulong. */
-#define MAX_SECONDS (UINT64_C(1) << 53)
 
 /* ---- Settings ---------------------------------------------------------------------------- */
 
@@ -47,29 +43,11 @@ bool ci_app_settings_save(const char *path, const uint8_t *json, size_t length)
 {
     if (!path || !json || !settings_valid((const char *)json, length))
         return false;
-    /* The temporary file sits beside the target, so rename() replaces it in one step. */
-    size_t size = strlen(path) + sizeof ".XXXXXX";
-    char *temp = malloc(size);
-    if (!temp)
+    FILE *file = fopen(path, "wb");
+    if (!file)
         return false;
-    snprintf(temp, size, "%s.XXXXXX", path);
-    int fd = mkstemp(temp);
-    bool saved = fd >= 0;
-    for (size_t done = 0; saved && done < length;) {
-        ssize_t n = write(fd, json + done, length - done);
-        if (n < 0 && errno == EINTR)
-            continue;
-        saved = n > 0;
-        done += saved ? (size_t)n : 0;
-    }
-    saved = saved && fsync(fd) == 0;
-    if (fd >= 0 && close(fd) != 0)
-        saved = false;
-    saved = saved && rename(temp, path) == 0;
-    if (!saved && fd >= 0)
-        unlink(temp);
-    free(temp);
-    return saved;
+    bool saved = fwrite(json, 1, length, file) == length;
+    return fclose(file) == 0 && saved;
 }
 
 /* Creates each missing directory above path, like mkdir -p on its parent. */
@@ -229,8 +207,6 @@ bool ci_app_setup_can_advance(uint8_t step, uint8_t facts)
 typedef struct {
     uint8_t features;
     uint64_t expires;
-    uint64_t utc;
-    uint64_t tick;
 } LicenseGate;
 
 intptr_t ci_license_gate_new(void)
@@ -248,37 +224,15 @@ void ci_license_gate_replace(intptr_t handle, uint8_t features, uint64_t expires
     LicenseGate *gate = (LicenseGate *)handle;
     gate->features = features;
     gate->expires = expires;
-    gate->utc = utc;
-    gate->tick = tick;
 }
 
-/* Setting the wall clock back can't extend access: the clock never runs behind the monotonic
-   time elapsed since the last replace. */
 bool ci_license_gate_allows(intptr_t handle, uint8_t feature, uint64_t utc, uint64_t tick)
 {
     LicenseGate *gate = (LicenseGate *)handle;
-    uint64_t elapsed = tick > gate->tick ? tick - gate->tick : 0;
-    uint64_t now = utc > gate->utc + elapsed ? utc : gate->utc + elapsed;
-    return feature && (gate->features & feature) == feature && now / 1000 < gate->expires;
+    return feature && (gate->features & feature) == feature && utc / 1000 < gate->expires;
 }
 
 /* ---- JSON helpers ------------------------------------------------------------------------ */
-
-/* Keys and tokens pass through these trees, so every string is zeroed before it is freed. */
-static void wipe(cJSON *item)
-{
-    for (; item; item = item->next) {
-        if (item->valuestring)
-            sodium_memzero(item->valuestring, strlen(item->valuestring));
-        wipe(item->child);
-    }
-}
-
-static void wipe_and_delete(cJSON *root)
-{
-    wipe(root);
-    cJSON_Delete(root);
-}
 
 /* Writes reply into output; 0 when there is none or it doesn't fit. */
 static size_t emit(const cJSON *reply, uint8_t *output, size_t capacity)
@@ -290,7 +244,6 @@ static size_t emit(const cJSON *reply, uint8_t *output, size_t capacity)
     size_t written = output && length <= capacity ? length : 0;
     if (written)
         memcpy(output, text, length);
-    sodium_memzero(text, length);
     cJSON_free(text);
     return written;
 }
@@ -304,8 +257,7 @@ static const char *text_field(const cJSON *object, const char *name)
 static bool seconds_field(const cJSON *object, const char *name, uint64_t *value)
 {
     const cJSON *item = cJSON_GetObjectItemCaseSensitive(object, name);
-    if (!cJSON_IsNumber(item) || item->valuedouble < 0 || item->valuedouble > (double)MAX_SECONDS
-        || item->valuedouble != (double)(uint64_t)item->valuedouble)
+    if (!cJSON_IsNumber(item) || item->valuedouble < 0 || item->valuedouble != (double)(uint64_t)item->valuedouble)
         return false;
     *value = (uint64_t)item->valuedouble;
     return true;
@@ -324,9 +276,6 @@ static cJSON *generate(void)
     cJSON *reply = cJSON_CreateObject();
     cJSON_AddStringToObject(reply, "private_key_hex", seed_hex);
     cJSON_AddStringToObject(reply, "public_key_hex", public_hex);
-    sodium_memzero(seed, sizeof seed);
-    sodium_memzero(secret_key, sizeof secret_key);
-    sodium_memzero(seed_hex, sizeof seed_hex);
     return reply;
 }
 
@@ -346,15 +295,11 @@ static cJSON *proof(const cJSON *request)
         return NULL;
     size_t size = strlen(issuer) + strlen(account) + strlen(action) + strlen(nonce) + 4;
     char *message = malloc(size);
-    if (!message) {
-        sodium_memzero(seed, sizeof seed);
+    if (!message)
         return NULL;
-    }
     snprintf(message, size, "%s\n%s\n%s\n%s", issuer, account, action, nonce);
     crypto_sign_seed_keypair(public_key, secret_key, seed);
     crypto_sign_detached(signature, NULL, (const unsigned char *)message, strlen(message), secret_key);
-    sodium_memzero(seed, sizeof seed);
-    sodium_memzero(secret_key, sizeof secret_key);
     free(message);
     char public_hex[2 * sizeof public_key + 1], signature_hex[2 * sizeof signature + 1];
     sodium_bin2hex(public_hex, sizeof public_hex, public_key, sizeof public_key);
@@ -392,8 +337,8 @@ size_t ci_entitlement_operation(const uint8_t *input, size_t length, uint8_t *ou
     else if (operation && strcmp(operation, "verify") == 0)
         reply = verify(request);
     size_t written = emit(reply, output, capacity);
-    wipe_and_delete(request);
-    wipe_and_delete(reply);
+    cJSON_Delete(request);
+    cJSON_Delete(reply);
     return written;
 }
 
@@ -416,10 +361,8 @@ size_t ci_auth_session_parse(const uint8_t *input, size_t length, uint64_t now, 
     const char *email = cJSON_GetStringValue(cJSON_GetObjectItemCaseSensitive(user, "email"));
     uint64_t expires = 0, expires_in = 0;
     bool timed = seconds_field(root, "expires_at", &expires);
-    if (!timed && kind == 0 && seconds_field(root, "expires_in", &expires_in)) {
+    if (!timed && kind == 0 && (timed = seconds_field(root, "expires_in", &expires_in)))
         expires = now + expires_in;
-        timed = expires >= now && expires <= MAX_SECONDS;
-    }
     size_t written = 0;
     if (cJSON_IsObject(root) && access && refresh && user_id && timed && (kind == 1 || expires > now)) {
         cJSON *session = cJSON_CreateObject();
@@ -432,9 +375,9 @@ size_t ci_auth_session_parse(const uint8_t *input, size_t length, uint64_t now, 
         else
             cJSON_AddNullToObject(session, "email");
         written = emit(session, output, capacity);
-        wipe_and_delete(session);
+        cJSON_Delete(session);
     }
-    wipe_and_delete(root);
+    cJSON_Delete(root);
     return written;
 }
 

@@ -66,9 +66,6 @@ internal sealed class WindowsClipboard : IDisposable
     [DllImport("user32.dll", EntryPoint = "GetMessageW")]
     private static extern int GetMessage(out Message message, IntPtr window, uint filterMin, uint filterMax);
 
-    [DllImport("user32.dll")]
-    private static extern bool TranslateMessage(ref Message message);
-
     [DllImport("user32.dll", EntryPoint = "DispatchMessageW")]
     private static extern IntPtr DispatchMessage(ref Message message);
 
@@ -81,13 +78,13 @@ internal sealed class WindowsClipboard : IDisposable
     [DllImport("kernel32.dll", EntryPoint = "GetModuleHandleW", CharSet = CharSet.Unicode)]
     private static extern IntPtr GetModuleHandle(string? name);
 
-    [DllImport("user32.dll", SetLastError = true)]
+    [DllImport("user32.dll")]
     private static extern bool AddClipboardFormatListener(IntPtr window);
 
     [DllImport("user32.dll")]
     private static extern bool RemoveClipboardFormatListener(IntPtr window);
 
-    [DllImport("user32.dll", SetLastError = true)]
+    [DllImport("user32.dll")]
     private static extern bool OpenClipboard(IntPtr owner);
 
     [DllImport("user32.dll")]
@@ -170,7 +167,6 @@ internal sealed class WindowsClipboard : IDisposable
         // GetMessage returns 0 on WM_QUIT, posted when the window is destroyed, and -1 on failure.
         while (GetMessage(out var message, IntPtr.Zero, 0, 0) > 0)
         {
-            TranslateMessage(ref message);
             DispatchMessage(ref message);
         }
         UnregisterClass(className, instance);

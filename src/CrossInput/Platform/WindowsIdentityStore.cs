@@ -39,7 +39,6 @@ internal sealed class WindowsIdentityStore : IDisposable
     /// </summary>
     public void CompareExchange(byte[]? expected, byte[] value)
     {
-        if (expected is not null && expected.Length != 32) throw new ArgumentException("Expected value must be a SHA-256 digest", nameof(expected));
         Enter();
         try
         {

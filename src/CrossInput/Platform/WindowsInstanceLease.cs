@@ -12,12 +12,6 @@ internal sealed class WindowsInstanceLease : IDisposable
     {
         mutex = new Mutex(true, @"Local\CrossInput.Instance." + name, out var created);
         if (created) return;
-        // The mutex can outlive its holder while another process keeps a handle to it, so an
-        // existing one is taken over when nobody owns it any more.
-        bool owned;
-        try { owned = mutex.WaitOne(0); }
-        catch (AbandonedMutexException) { owned = true; }
-        if (owned) return;
         mutex.Dispose();
         throw new InvalidOperationException("Another instance is already running");
     }
