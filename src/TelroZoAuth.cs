@@ -454,13 +454,13 @@ internal sealed class AccountModel
     {
         // The license is signed out before the account session is removed.
         await License.SignOutAsync();
-        await Run(async c => { await c.SignOutAsync(); return null; });
+        await Run(async c => { await c.SignOutAsync(); return null; }, signOut: true);
     }
-    private async Task Run(Func<TelroZoAuth, Task<AccountInfo>> operation, bool interactive = false)
+    private async Task Run(Func<TelroZoAuth, Task<AccountInfo>> operation, bool interactive = false, bool signOut = false)
     {
         // Overlapping calls are dropped rather than queued. A timer tick during a sign-in does
-        // nothing.
-        if (Busy || stopped || client == null) return;
+        // nothing. A sign-out is never dropped: it waits for the running call and then wins.
+        if ((Busy && !signOut) || stopped || client == null) return;
         // The ticket ties each result to the newest call. Stop bumps revision, so any result that
         // completes later is ignored.
         Busy = true; var ticket = ++revision; Changed?.Invoke();

@@ -110,7 +110,7 @@ internal sealed partial class WindowsAppModel
     /// The cancel flag is set before the operation is cancelled, so late state callbacks are
     /// ignored.
     /// </summary>
-    public void CancelPair() { pairCancelRequested = true; pairOperation?.Cancel(); Pairing = new PairViewState("cancelling", "", ""); Notify(); }
+    public void CancelPair() { if (!PairingBusy) return; pairCancelRequested = true; pairOperation?.Cancel(); Pairing = new PairViewState("cancelling", "", ""); Notify(); }
     public async Task RevokeAsync(string peer)
     {
         await PauseAsync();

@@ -164,6 +164,7 @@ internal sealed class FileTransfer : IDisposable
                 catch (IOException)
                 {
                     // An unusable downloads folder refuses politely.
+                    Native.ci_files_decide(state, offer, null);
                     failed = true;
                 }
             }

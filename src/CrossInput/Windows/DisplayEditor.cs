@@ -137,6 +137,7 @@ internal sealed class DisplayEditor : StackPanel {
         viewport = DeskViewport.Fit(draft, Size, Math.Max(1, canvas.ActualWidth), canvas.Height);
         for (var index = 0; index < draft.config.placements.Length; index++) {
             var p = draft.config.placements[index];
+            var slot = index;
             var size = Size(p);
             var local = p.display.device_id == model.PublicID;
             var name = local
@@ -162,11 +163,11 @@ internal sealed class DisplayEditor : StackPanel {
                 // The placement is read from the array by index on every event, because snapping
                 // and earlier deltas replace the record in place. The captured index stays valid
                 // because the array length does not change between renders.
-                var current = draft.config.placements[index];
+                var current = draft.config.placements[slot];
                 // Screen deltas are divided by the scale to get desk units; for example, a 30 px
                 // drag at scale 0.1 moves the monitor 300 units.
                 var updated = current with { x = DeskViewport.Coordinate(current.x + e.Delta.Translation.X / viewport.Scale), y = DeskViewport.Coordinate(current.y + e.Delta.Translation.Y / viewport.Scale) };
-                draft.config.placements[index] = updated; dirty = true; save.IsEnabled = true;
+                draft.config.placements[slot] = updated; dirty = true; save.IsEnabled = true;
                 Canvas.SetLeft(tile, viewport.X + updated.x * viewport.Scale);
                 Canvas.SetTop(tile, viewport.Y + updated.y * viewport.Scale);
             };
@@ -174,7 +175,7 @@ internal sealed class DisplayEditor : StackPanel {
                 if (!editing || !model.Commands.DraftReady || draft == null || !dirty) return;
                 // The snap tolerance is 12 screen pixels converted to desk units, so it feels the
                 // same at any zoom; at scale 0.1 it is 120 units.
-                draft.config.placements[index] = DeskViewport.Snap(draft.config.placements[index], draft.config.placements, Size, 12 / viewport.Scale);
+                draft.config.placements[slot] = DeskViewport.Snap(draft.config.placements[slot], draft.config.placements, Size, 12 / viewport.Scale);
                 // A full render redraws every tile from the snapped coordinates, since snapping
                 // may move this tile away from where the drag left it.
                 Render();
