@@ -18,7 +18,7 @@ using CrossInput.Platform;
 
 internal sealed class TelroZoAuth : IDisposable
 {
-    private readonly PelmevelAuthConfig config;
+    private readonly SupabaseAuthConfig config;
     private readonly IAccountTokenStore store;
     private readonly IAccountTransport transport;
     private readonly Func<ulong> clock;
@@ -28,7 +28,7 @@ internal sealed class TelroZoAuth : IDisposable
     [DllImport("crossinput_core")] private static extern nuint ci_auth_session_parse(byte[] input, nuint length, ulong now, byte kind, byte[] output, nuint capacity);
     [DllImport("crossinput_core")][return: MarshalAs(UnmanagedType.I1)] private static extern bool ci_auth_refresh_needed(ulong expiry, ulong now);
 
-    internal TelroZoAuth(PelmevelAuthConfig config, IAccountTokenStore store, IAccountTransport transport = null, Func<ulong> clock = null)
+    internal TelroZoAuth(SupabaseAuthConfig config, IAccountTokenStore store, IAccountTransport transport = null, Func<ulong> clock = null)
     {
         // Reading Origin makes a null config throw here, rather than on first use.
         _ = config.Origin;
@@ -432,8 +432,8 @@ internal sealed class AccountModel
     internal void Start(bool preview)
     {
         if (preview) return;
-        PelmevelAuthConfig config;
-        try { config = PelmevelAuthConfig.Configured(); }
+        SupabaseAuthConfig config;
+        try { config = SupabaseAuthConfig.Configured(); }
         catch { Issue = L10n.T("Nieprawidłowa konfiguracja konta TelroZo."); return; }
         if (config == null) return;
         try

@@ -28,7 +28,7 @@ public class RuleTests
     public void AccountConfigAcceptsOnlyABareHttpsOriginAndAPublicKey()
     {
         var key = "sb_publishable_" + new string('k', 20);
-        Assert.Equal(new Uri("https://auth.example.test"), new PelmevelAuthConfig { supabaseUrl = "https://auth.example.test/", publishableKey = key }.Origin);
+        Assert.Equal(new Uri("https://auth.example.test"), new SupabaseAuthConfig { supabaseUrl = "https://auth.example.test/", publishableKey = key }.Origin);
         Assert.All(new[]
         {
             ("http://auth.example.test", key),
@@ -39,11 +39,11 @@ public class RuleTests
             ("https://auth.example.test/#x", key),
             ("https://auth.example.test", "sb_publishable_k"),
         }, bad => Assert.Equal(AccountFailure.Kind.Configuration,
-            Assert.Throws<AccountFailure>(() => new PelmevelAuthConfig { supabaseUrl = bad.Item1, publishableKey = bad.Item2 }.Origin).Reason));
-        Assert.True(PelmevelAuthConfig.PublicKey(Jwt("anon")));
-        Assert.False(PelmevelAuthConfig.PublicKey(Jwt("service_role")));
-        Assert.False(PelmevelAuthConfig.PublicKey("sb_publishable_" + new string('k', 19) + " "));
-        Assert.False(PelmevelAuthConfig.PublicKey("not.a.jwt"));
+            Assert.Throws<AccountFailure>(() => new SupabaseAuthConfig { supabaseUrl = bad.Item1, publishableKey = bad.Item2 }.Origin).Reason));
+        Assert.True(SupabaseAuthConfig.PublicKey(Jwt("anon")));
+        Assert.False(SupabaseAuthConfig.PublicKey(Jwt("service_role")));
+        Assert.False(SupabaseAuthConfig.PublicKey("sb_publishable_" + new string('k', 19) + " "));
+        Assert.False(SupabaseAuthConfig.PublicKey("not.a.jwt"));
     }
 
     [Fact]

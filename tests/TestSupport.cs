@@ -32,7 +32,7 @@ internal sealed class FakeAccountServer : IAccountTransport
 {
     internal const string Origin = "https://auth.example.test";
     internal const string Issuer = Origin + "/functions/v1/entitlements";
-    internal static readonly PelmevelAuthConfig Config = new() { supabaseUrl = Origin, publishableKey = "sb_publishable_" + new string('k', 20) };
+    internal static readonly SupabaseAuthConfig Config = new() { supabaseUrl = Origin, publishableKey = "sb_publishable_" + new string('k', 20) };
 
     internal List<ServerRequest> Requests { get; } = [];
     internal Func<ServerRequest, (object? Json, int Status)> Answer { get; set; } = Standard;

@@ -10,7 +10,7 @@ internal sealed class AccountFailure(AccountFailure.Kind reason) : Exception("Te
     internal Kind Reason { get; } = reason;
 }
 
-internal sealed class PelmevelAuthConfig
+internal sealed class SupabaseAuthConfig
 {
     public string supabaseUrl { get; set; } = "";
     public string publishableKey { get; set; } = "";
@@ -67,16 +67,16 @@ internal sealed class PelmevelAuthConfig
         }
     }
 
-    internal static PelmevelAuthConfig? Configured()
+    internal static SupabaseAuthConfig? Configured()
     {
         var envUrl = Environment.GetEnvironmentVariable("TELROZO_SUPABASE_URL");
         var envKey = Environment.GetEnvironmentVariable("TELROZO_SUPABASE_PUBLISHABLE_KEY");
-        PelmevelAuthConfig config;
+        SupabaseAuthConfig config;
         // Either environment variable present overrides the file completely; a missing one becomes
         // empty and then fails validation.
         if (envUrl != null || envKey != null)
         {
-            config = new PelmevelAuthConfig { supabaseUrl = envUrl ?? "", publishableKey = envKey ?? "" };
+            config = new SupabaseAuthConfig { supabaseUrl = envUrl ?? "", publishableKey = envKey ?? "" };
         }
         else
         {
@@ -90,7 +90,7 @@ internal sealed class PelmevelAuthConfig
             {
                 throw new AccountFailure(AccountFailure.Kind.Configuration);
             }
-            var loaded = JsonSerializer.Deserialize<PelmevelAuthConfig>(File.ReadAllBytes(path));
+            var loaded = JsonSerializer.Deserialize<SupabaseAuthConfig>(File.ReadAllBytes(path));
             if (loaded == null)
             {
                 throw new AccountFailure(AccountFailure.Kind.Configuration);
