@@ -14,7 +14,7 @@ internal sealed record SessionScreen(string DeviceId, string DisplayId, string N
 internal sealed record WindowsSourceOptions(bool Natural)
 {
     public int MapPhysicalUsage(int usage) => Native.ci_map_source_modifier(
-        checked((ushort)usage), 0, 1, Natural ? (byte)0 : (byte)1);
+        checked((ushort)usage), 0, Native.CI_LEFT, Natural ? (byte)0 : (byte)1);
 }
 
 internal sealed class RuntimeCommands

@@ -111,7 +111,7 @@ internal sealed partial class WindowsAppModel
             Message = L10n.T("Nie można odczytać topologii lub stanu zaufania.");
             // Any refresh failure stops control, so nothing keeps running against state that could
             // not be verified.
-            Gate.Action(2);
+            Gate.Action(ControlGate.Pause);
             sessionCancellation?.Cancel();
             Notify();
         }
@@ -121,7 +121,7 @@ internal sealed partial class WindowsAppModel
     {
         if (Preview) return persistForTest?.Invoke(Settings) ?? true;
         try { Settings.Save(settingsPath); return true; }
-        catch { Message = L10n.T("Nie można zapisać ustawień. Sterowanie zatrzymane."); Gate.Action(2); sessionCancellation?.Cancel(); Notify(); return false; }
+        catch { Message = L10n.T("Nie można zapisać ustawień. Sterowanie zatrzymane."); Gate.Action(ControlGate.Pause); sessionCancellation?.Cancel(); Notify(); return false; }
     }
     public void Start()
     {
@@ -184,7 +184,7 @@ internal sealed partial class WindowsAppModel
         ResetSetupChecks();
         // Only a user pause signals the gate and saves. A platform pause leaves the saved intent
         // alone.
-        if (persistIntent) Gate.Action(2);
+        if (persistIntent) Gate.Action(ControlGate.Pause);
         preserveIntentOnStop = !persistIntent;
         Settings.paused = true; if (persistIntent) SaveSettings(); sessionCancellation?.Cancel(); Status = L10n.T("Pauza — wejście zwalniane"); Notify();
         // Waits until the session has actually stopped before callers change peer or settings.

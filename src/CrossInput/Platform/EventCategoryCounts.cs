@@ -16,10 +16,10 @@ internal readonly record struct EventCategoryCounts(
     /// </summary>
     public EventCategoryCounts Observe(ushort kind) => kind switch
     {
-        1 or 2 => this with { Pointer = Pointer + 1 },
-        3 => this with { Buttons = Buttons + 1 },
-        4 => this with { Scroll = Scroll + 1 },
-        5 => this with { Keyboard = Keyboard + 1 },
+        Native.CI_POINTER_MOTION or Native.CI_ENTER => this with { Pointer = Pointer + 1 },
+        Native.CI_BUTTON => this with { Buttons = Buttons + 1 },
+        Native.CI_SCROLL => this with { Scroll = Scroll + 1 },
+        Native.CI_KEY => this with { Keyboard = Keyboard + 1 },
         _ => this
     };
 

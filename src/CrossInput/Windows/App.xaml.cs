@@ -23,7 +23,7 @@ public partial class App : Application
         PresentationTestLog("Application resources", "loaded");
         // Outside self-test, a UI exception pauses control with reason 4 and keeps the app alive
         // with a failure message.
-        UnhandledException += (_, e) => { runtime?.PlatformPause(4); e.Handled = true; window?.ShowFailure(L10n.T("Sterowanie wstrzymane po błędzie interfejsu. Otwórz ustawienia i wznów sesję.")); };
+        UnhandledException += (_, e) => { runtime?.PlatformPause(ControlGate.Failure); e.Handled = true; window?.ShowFailure(L10n.T("Sterowanie wstrzymane po błędzie interfejsu. Otwórz ustawienia i wznów sesję.")); };
     }
     protected override void OnLaunched(Microsoft.UI.Xaml.LaunchActivatedEventArgs args)
     {
@@ -43,8 +43,8 @@ public partial class App : Application
         if(presentationTest){PresentationTestLog("Window initialized","synthetic runtime only");window.ShowSettings();window.DispatcherQueue.TryEnqueue(async()=>{var ok=await window.VerifyPresentationAsync();PresentationTestLog("Presentation result",ok?"PASS":"FAIL");Environment.ExitCode=ok?0:1;await QuitAsync();});return;}
         // Without a tray icon the window can never be reopened after hiding, so control is paused
         // and settings stay shown.
-        try { tray = new TrayHost(window.ShowSettings, ToggleRuntime, () => _ = QuitAsync(), () => runtime.PlatformPause(4),()=>runtime.Busy,(r,restored)=>{if(restored)runtime.PlatformResume(r);else runtime.PlatformPause(r);}); } catch { runtime.PlatformPause(4); failure=L10n.T("Ikona zasobnika jest niedostępna. Pozostaw ustawienia otwarte i sprawdź powłokę Windows."); }
-        if(failure.Length>0) runtime.PlatformPause(4);
+        try { tray = new TrayHost(window.ShowSettings, ToggleRuntime, () => _ = QuitAsync(), () => runtime.PlatformPause(4),()=>runtime.Busy,(r,restored)=>{if(restored)runtime.PlatformResume(r);else runtime.PlatformPause(r);}); } catch { runtime.PlatformPause(ControlGate.Failure); failure=L10n.T("Ikona zasobnika jest niedostępna. Pozostaw ustawienia otwarte i sprawdź powłokę Windows."); }
+        if(failure.Length>0) runtime.PlatformPause(ControlGate.Failure);
         if(failure.Length>0) window.ShowFailure(failure);
         // Settings are forced visible while setup is pending, on failure, or when there is no tray
         // to restore from.
