@@ -58,8 +58,8 @@ internal static class DesktopStartupRegistration
 			// executable.
 			return StartupRegistration.IsRegistered;
 		}
-		var platform = await global::Windows.ApplicationModel.StartupTask.GetAsync(TaskId);
-		return await StartupTaskPolicy.SetAsync(new PackagedTask(platform), enabled);
+		var task = await global::Windows.ApplicationModel.StartupTask.GetAsync(TaskId);
+		return await StartupTaskPolicy.SetAsync(new PackagedTask(task), enabled);
 	}
 
 	/// <summary>

@@ -881,8 +881,8 @@ public sealed partial class MainWindow : Window
         // in logical units.
         Put("localDisplay", local is null ? L10n.T("Brak danych ekranu") : $"{local.LogicalWidth} × {local.LogicalHeight} · {local.ScaleMilli / 10d:0}%");
         // Only screens belonging to other devices count. The first of them stands for the peer.
-        var extension = model.Session?.Screens?.Where(s => s.DeviceId != model.PublicID).ToArray();
-        var peerScreen = extension?.FirstOrDefault();
+        var peerScreens = model.Session?.Screens?.Where(s => s.DeviceId != model.PublicID).ToArray();
+        var peerScreen = peerScreens?.FirstOrDefault();
         Put("peerName", peerScreen?.Name ?? (model.Settings.selected_peer is { } p ? L10n.T("Komputer · ") + Short(p) : L10n.T("Drugi komputer")));
         Put("peerDisplay", peerScreen is null ? L10n.T("Ekrany po połączeniu") : $"{peerScreen.Width} × {peerScreen.Height} · {peerScreen.ScaleMilli / 10d:0}%");
         Put("route", model.Session?.State == "sending" ? L10n.T("Sterujesz drugim komputerem z Windows") : model.Session?.State == "active" ? L10n.T("Sterujesz Windows z drugiego komputera") : L10n.T("Każdy komputer steruje lokalnie"));

@@ -17,21 +17,21 @@ internal sealed class TrayHost : IDisposable
 	private readonly WndProc procedure;
 	private readonly string className;
 	private nint module, window, productIcon;
-	private readonly Action show, pause, quit, platformPause;
+	private readonly Action show, toggle, quit, platformPause;
 	private readonly Func<bool> running;
 	private readonly WorkspaceNotifications availability;
 	private readonly uint taskbarCreated;
 	private NotifyData data;
 	private bool registered, disposed;
 
-	public TrayHost(Action show, Action pause, Action quit, Action platformPause, Func<bool> running, Action<byte, bool>? availability = null)
+	public TrayHost(Action show, Action toggle, Action quit, Action platformPause, Func<bool> running, Action<byte, bool>? availability = null)
 	{
 		// A unique class name lets several instances register classes without colliding.
 		className="CrossInput.Tray."+Guid.NewGuid().ToString("N");
 		module=GetModuleHandle(null);
 		// Explorer broadcasts this message after it restarts, and the icon must then be re-added.
 		taskbarCreated=RegisterWindowMessage("TaskbarCreated");
-		this.show=show; this.pause=pause; this.quit=quit; this.platformPause=platformPause; this.running=running;
+		this.show=show; this.toggle=toggle; this.quit=quit; this.platformPause=platformPause; this.running=running;
 		// Without a handler, any transition that becomes unavailable pauses control, and restores
 		// do nothing.
 		this.availability=new(availability??((_,restored)=>{if(!restored)platformPause();}));
@@ -126,7 +126,7 @@ internal sealed class TrayHost : IDisposable
 			// of 0 means dismissed.
 			var id=TrackPopupMenu(menu,0x180,p.X,p.Y,0,window,nint.Zero);
 			PostMessage(window,0,nuint.Zero,nint.Zero);
-			if(id==1) show(); else if(id==2) pause(); else if(id==3) quit();
+			if(id==1) show(); else if(id==2) toggle(); else if(id==3) quit();
 		}
 		finally{DestroyMenu(menu);}
 	}
