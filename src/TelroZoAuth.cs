@@ -79,7 +79,7 @@ internal sealed class TelroZoAuth : IDisposable
         try
         {
             var decoded = Decode(response, 0);
-            var decoded_tokens = (AccountTokens)decoded.Tokens;
+            var decoded_tokens = decoded.Tokens;
             durable = decoded.Bytes;
             // On refresh, the new session must belong to the same user as the previous one.
             if (expectedUser != null && expectedUser != decoded_tokens.user_id) throw new AccountFailure(AccountFailure.Kind.Response);

@@ -68,7 +68,7 @@ internal sealed partial class WindowsAppModel
         // the "cancelling" view is not overwritten.
         pairOperation = new WindowsPairOperation(state => Post(() => { if (!pairCancelRequested) { Pairing = state; Notify(); } }));
         Pairing = new PairViewState("waiting", "", ""); Message = ""; Notify();
-        var connect = false; string? peer = null; object? error = null;
+        var connect = false; string? peer = null; Exception? error = null;
         try
         {
             try
